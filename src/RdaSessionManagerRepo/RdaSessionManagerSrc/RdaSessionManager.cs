@@ -197,15 +197,15 @@ namespace RdaSessionManager
         {
             if (!System.IO.File.Exists(secureDesktopCommand))
             {
-                RdaEventLog.WriteEntry("File does not exist - " + secureDesktopCommand.ToString(), EventLogEntryType.Error);
+                RdaEventLog.WriteEntry("File does not exist - " + secureDesktopCommand, EventLogEntryType.Error);
             }
             if (!System.IO.File.Exists(userDesktopCommand))
             {
-                RdaEventLog.WriteEntry("File does not exist - " + userDesktopCommand.ToString(), EventLogEntryType.Error);
+                RdaEventLog.WriteEntry("File does not exist - " + userDesktopCommand, EventLogEntryType.Error);
             }
             if (!System.IO.File.Exists(optionsDesktopCommand))
             {
-                RdaEventLog.WriteEntry("File does not exist - " + optionsDesktopCommand.ToString(), EventLogEntryType.Error);
+                RdaEventLog.WriteEntry("File does not exist - " + optionsDesktopCommand, EventLogEntryType.Error);
             }
         }
 
@@ -268,7 +268,7 @@ namespace RdaSessionManager
             }
             catch (Exception ex)
             {
-                RdaEventLog.WriteEntry("Unable to open registry key: HKLM\\" + subKeyName.ToString() + "\r\nException: " + ex.Message, EventLogEntryType.Error);
+                RdaEventLog.WriteEntry("Unable to open registry key: HKLM\\" + subKeyName + "\r\nException: " + ex.Message, EventLogEntryType.Error);
             }
 
             return val;
@@ -295,7 +295,7 @@ namespace RdaSessionManager
             }
             catch (Exception ex)
             {
-                RdaEventLog.WriteEntry("Unable to open registry key: HKLM\\" + subKeyName.ToString() + "\r\nException: " + ex.Message, EventLogEntryType.Error);
+                RdaEventLog.WriteEntry("Unable to open registry key: HKLM\\" + subKeyName + "\r\nException: " + ex.Message, EventLogEntryType.Error);
             }
 
 
@@ -310,7 +310,7 @@ namespace RdaSessionManager
             {
                 //  Call into the native DLL which execs the process into the specified context
                 pid = ExecuteCommand(secureDesktop, command, args);
-                String msg = "ExecuteCommand(" + secureDesktop.ToString() + " " + args.ToString() + ") returned " + pid.ToString();
+                String msg = "ExecuteCommand(" + secureDesktop.ToString() + " " + args + ") returned " + pid.ToString();
                 if (-1 == pid)
                 {
                     RdaEventLog.WriteEntry(msg, EventLogEntryType.Error);
@@ -386,9 +386,9 @@ namespace RdaSessionManager
             process.Append("\tSession: ");
             process.AppendLine(p.SessionId.ToString());
             process.Append("\tUser Name: ");
-            process.Append(accountDomain.ToString());
+            process.Append(accountDomain);
             process.Append(@"\");
-            process.AppendLine(accountName.ToString());
+            process.AppendLine(accountName);
             return process.ToString();
         }
 
