@@ -394,10 +394,10 @@ namespace RdaSessionManager
 
         private void DoSecureDesktopLaunch(int sessionID)
         {
-            Process[] PIDs = Process.GetProcesses();
+            Process[] processes = Process.GetProcesses();
             bool ProcessAlreadyRunning = false;
 
-            foreach (Process p in PIDs)
+            foreach (Process p in processes)
             {
                 //  Is this the process we're interested in?
                 if (p.SessionId == sessionID)
@@ -423,10 +423,10 @@ namespace RdaSessionManager
 
         private void DoUserDesktopLaunch(int sessionID)
         {
-            Process[] PIDs = Process.GetProcesses();
+            Process[] processes = Process.GetProcesses();
             bool ProcessAlreadyRunning = false;
 
-            foreach (Process p in PIDs)
+            foreach (Process p in processes)
             {
                 //  Is this the process we're interested in?
                 if (p.SessionId == sessionID)
@@ -452,10 +452,10 @@ namespace RdaSessionManager
 
         private void DoOptionsDesktopLaunch(int sessionID)
         {
-            Process[] PIDs = Process.GetProcesses();
+            Process[] processes = Process.GetProcesses();
             bool ProcessAlreadyRunning = false;
 
-            foreach (Process p in PIDs)
+            foreach (Process p in processes)
             {
                 //  Is this the process we're interested in?
                 if (p.SessionId == sessionID)
